@@ -240,6 +240,9 @@ namespace LANDETRO.VSS
 				waitHandles.Clear();
 				vssWriterSubscribers.Clear();
 
+				// start the watchdog
+				snapshotWatchdog.Change(snapshotSafetyTimeout, Timeout.InfiniteTimeSpan);
+
 				if (vssWriterSettings.Subscribers != null && vssWriterSettings.Subscribers.Count > 0)
 				{
 					VssWriterSubscriber subscriber;
@@ -624,8 +627,7 @@ namespace LANDETRO.VSS
 		{
 			Trace.WriteLine(">>PostRestore", CATEGORY);
 
-			// With no subscribers in the list, PostRestore returns false.
-			bool result = false;
+			bool result = true;
 			try
 			{
 				foreach (IVssWriterSubscriber subscriber in vssWriterSubscribers)

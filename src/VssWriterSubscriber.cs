@@ -252,16 +252,30 @@ namespace LANDETRO.VSS
         }
 
         /// <summary>
-        /// Restore steps never notify handlers and always report success.
+        /// Restore steps carry no snapshot id, so handlers get Guid.Empty.
         /// </summary>
         public bool PreRestore()
         {
-            return true;
+            bool successfull = true;
+            if (!vssDisabled)
+            {
+                Trace.WriteLine("Pre restore", CATEGORY);
+                successfull = HandleEvent(VssEventType.PreRestore, Guid.Empty);
+            }
+
+            return successfull;
         }
 
         public bool PostRestore()
         {
-            return true;
+            bool successfull = true;
+            if (!vssDisabled)
+            {
+                Trace.WriteLine("Post restore", CATEGORY);
+                successfull = HandleEvent(VssEventType.PostRestore, Guid.Empty);
+            }
+
+            return successfull;
         }
 
         #endregion

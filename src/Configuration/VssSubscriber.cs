@@ -54,7 +54,7 @@ namespace LANDETRO.VSS.Configuration
             {
                 // The entry is rebuilt from the current URL on every read, so a URL changed after
                 // a read is not reflected in an entry already handed out.
-                return new WellKnownClientTypeEntry("VssWriterSubscriber", "LANDETRO.VSS", url);
+                return new WellKnownClientTypeEntry("LANDETRO.VSS.VssWriterSubscriber", "LANDETRO.VSS", url);
             }
         }
 
