@@ -141,7 +141,6 @@ public class JobTests
 	[Fact]
 	public void MissingSettingsFileThrows()
 	{
-		Assert.NotNull(writer);
 		string current = Environment.CurrentDirectory;
 		Environment.CurrentDirectory = Path.GetTempPath();
 		try

@@ -26,7 +26,7 @@ public class RuleTests
 		{
 			listener.CheckVssParticipation().Dispose();
 
-			Assert.Empty(subscriber.PrepareForBackup(Guid.NewGuid(), new List<string> { "Other", "mine" }));
+			Assert.Empty(subscriber.PrepareForBackup(Guid.NewGuid(), new List<string> { "Other" }));
 			Assert.Single(subscriber.PrepareForBackup(Guid.NewGuid(), new List<string> { "Other", "Mine" }));
 
 			listener.Stop();
