@@ -117,6 +117,8 @@ public class RuleTests
 		Assert.Equal(new[] { "*.dat", "*.db" }, merged.Files.ConvertAll(f => f.Filename));
 		// each file is tagged with the name of the component that added it
 		Assert.Equal(new[] { "Data", "DATA" }, merged.Files.ConvertAll(f => f.GroupName));
+		// the caller's component keeps its own files
+		Assert.Single(data.Files);
 	}
 
 	[Fact]

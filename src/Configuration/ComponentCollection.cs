@@ -62,9 +62,14 @@ namespace LANDETRO.VSS.Configuration
                     break;
                 }
             }
-            // A new name is appended, keeping insertion order of first occurrence.
+            // A new name is appended, keeping insertion order of first occurrence, with a file
+            // list of its own so that a later merge leaves the caller's list as it is.
             if (!exists)
+            {
+                if (component.Files != null)
+                    component.Files = new List<IncludeFile>(component.Files);
                 this.components.Add(component);
+            }
             
         }
 
