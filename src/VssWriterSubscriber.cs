@@ -28,8 +28,7 @@ namespace LANDETRO.VSS
         public VssWriterSubscriber()
         {
             // Only the first constructed object reads configuration and settings; any later
-            // instance keeps vssDisabled false and vssSettings null, so Components and
-            // ExcludeFiles on it would throw.
+            // instance, such as one built by remoting activation, shares them.
             if (INSTANCE == null)
             {
                 INSTANCE = this;
@@ -45,6 +44,11 @@ namespace LANDETRO.VSS
                 }
 
                 vssSettings = new VssWriterSettings();
+            }
+            else
+            {
+                vssDisabled = INSTANCE.vssDisabled;
+                vssSettings = INSTANCE.vssSettings;
             }
         }
 
