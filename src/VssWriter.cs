@@ -332,7 +332,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.PrepareSnapshot(snapshotId);
+						result &= subscriber.PrepareSnapshot(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -377,7 +377,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.Freeze(snapshotId);
+						result &= subscriber.Freeze(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -412,7 +412,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.Thaw(snapshotId);
+						result &= subscriber.Thaw(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -453,7 +453,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.PostSnapshot(snapshotId);
+						result &= subscriber.PostSnapshot(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -490,7 +490,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.Abort(snapshotId);
+						result &= subscriber.Abort(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -528,7 +528,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.BackupComplete(snapshotId);
+						result &= subscriber.BackupComplete(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -563,7 +563,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.BackupShutdown(snapshotId);
+						result &= subscriber.BackupShutdown(snapshotId);
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -601,7 +601,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.PreRestore();
+						result &= subscriber.PreRestore();
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -634,7 +634,7 @@ namespace LANDETRO.VSS
 				{
 					try
 					{
-						result = subscriber.PostRestore();
+						result &= subscriber.PostRestore();
 					}
 					catch (System.Runtime.Remoting.RemotingException ex)
 					{
@@ -668,8 +668,15 @@ namespace LANDETRO.VSS
 			{
 				foreach (IVssWriterSubscriber subscriber in vssWriterSubscribers)
 				{
-					// force the sunscribers to abort...
-					subscriber.ForceAbort(Guid.Empty);
+					try
+					{
+						// force the sunscribers to abort...
+						subscriber.ForceAbort(Guid.Empty);
+					}
+					catch (System.Runtime.Remoting.RemotingException ex)
+					{
+						Trace.WriteLine("warning: Cannot connect to Subscriber server during force abort - " + ex.Message, CATEGORY);
+					}
 				}// foreach
 
 				// cleanup
@@ -688,8 +695,8 @@ namespace LANDETRO.VSS
 		/// <param name="snapshotId">The Id of the VSS snapshot</param>
 		private void CleanResources(Guid snapshotId)
 		{
-			// Each event is reset before the list is cleared, so a named event still open
-			// elsewhere starts nonsignaled for the next snapshot. A failing Reset is logged and
+			// Each event is reset and closed before the list is cleared, so a named event still
+			// open elsewhere starts nonsignaled for the next snapshot. A failing Reset is logged and
 			// the remaining handles are still reset. snapshotId is used only in the log message.
 			if (waitHandles.Count > 0)
 			{
@@ -699,6 +706,7 @@ namespace LANDETRO.VSS
 					try
 					{
 						eventHandle.Reset();
+						eventHandle.Close();
 					}
 					catch (Exception ex)
 					{

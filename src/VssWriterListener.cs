@@ -197,10 +197,12 @@ namespace LANDETRO.VSS
                     }
                 }
 
-                // Cleared here as well, so a caller that gets past the wait does not block again
-                // on the same operation.
-                participating = false;
                 shutDownInProgress = !(mreStop.WaitOne(0, false));
+                // Cleared here as well when Stop ended the wait, so a caller that gets past it does
+                // not block again on the same operation. Otherwise it is false already, and a new
+                // PrepareBackup may have set it since.
+                if (!shutDownInProgress)
+                    participating = false;
             }
 
             return shutDownInProgress;
@@ -388,6 +390,8 @@ namespace LANDETRO.VSS
         public void Dispose()
         {
             Stop();
+            // The stop event stays open: work that Stop woke reads it again.
+            mrePrepareForBackup.Close();
         }
 
         #endregion

@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,7 +41,10 @@ public class JobTests
 		// the writer's file, its plug-in once per enabled service name, then the application's
 		// file and plug-in (no subscribers there: empty section); "Far" is unreachable and "Off"
 		// is disabled, so neither adds anything.
-		Assert.Equal(new[] { "*.tmp", "App", "Far", "*.log", "" }, metadata.ExcludeFiles.Select(x => x.Filename));
+		Assert.Equal(new[] { "*.tmp", "Far", "App", "*.log", "" }, metadata.ExcludeFiles.Select(x => x.Filename));
+
+		// a subscriber built again, as remoting activation builds it, answers from the same settings
+		Assert.Equal(VssWriterSubscriber.CreateInstance().ExcludeFiles.Count, new VssWriterSubscriber().ExcludeFiles.Count);
 	}
 
 	[Fact]
@@ -126,6 +133,25 @@ public class JobTests
 		Assert.Equal(new[] { VssEventType.PreRestore, VssEventType.PostRestore }, application.Detach());
 		Assert.False(pre);
 		Assert.False(post);
+
+		// "Far", listed first, answers false and the application true: the steps still fail
+		VssWriterSubscriber far = VssWriterSubscriber.CreateInstance();
+		VssWriterEventHandler no = delegate { return false; };
+		far.VssWriterEvent += no;
+		TcpServerChannel channel = new TcpServerChannel(new Hashtable { { "name", "Far" }, { "port", 8139 }, { "bindTo", "127.0.0.1" } }, null);
+		ChannelServices.RegisterChannel(channel, false);
+		RemotingServices.Marshal(far, "VssWriterSubscriber");
+		try
+		{
+			Assert.False(writer.PreRestore());
+			Assert.False(writer.PostRestore());
+		}
+		finally
+		{
+			RemotingServices.Disconnect(far);
+			ChannelServices.UnregisterChannel(channel);
+			far.VssWriterEvent -= no;
+		}
 	}
 
 	[Fact]
