@@ -225,7 +225,8 @@ namespace LANDETRO.VSS.Configuration
             this.includeSubdirectories = includeSubdirectories;
             // Default mask used when none is given; the five-argument constructor lets callers
             // pass their own.
-            this.backupTypeMask = 3855u;
+            this.backupTypeMask = (uint)(VSS_FILE_SPEC_BACKUP_TYPE.VSS_FSBT_ALL_BACKUP_REQUIRED |
+                VSS_FILE_SPEC_BACKUP_TYPE.VSS_FSBT_ALL_SNAPSHOT_REQUIRED);
         }
 
         public IncludeFile(string groupName, string path, string filename, bool includeSubdirectories, uint backupTypeMask)
