@@ -97,9 +97,9 @@ namespace LANDETRO.VSS
 			}
 
 			snapshotWatchdogCallback = new TimerCallback(Event_SnapshotWatchdogCallback);
-			// Due time and period of -1 create the timer disarmed. It only fires once Change gives
+			// An infinite due time and period create the timer disarmed. It only fires once Change gives
 			// it a non-negative due time.
-			snapshotWatchdog         = new Timer(snapshotWatchdogCallback, null, -1, -1);
+			snapshotWatchdog         = new Timer(snapshotWatchdogCallback, null, Timeout.Infinite, Timeout.Infinite);
 
 			// configure the synch timeout
 			int iSynchTimeout = 0;
@@ -421,7 +421,7 @@ namespace LANDETRO.VSS
 				}// foreach
 
 				// stop the watchdog
-				snapshotWatchdog.Change(-1, -1);
+				snapshotWatchdog.Change(Timeout.Infinite, Timeout.Infinite);
 
 				// cleanup
 				CleanResources(snapshotId);
@@ -485,7 +485,7 @@ namespace LANDETRO.VSS
 			try
 			{
 				// stop the watchdog
-				snapshotWatchdog.Change(-1, -1);
+				snapshotWatchdog.Change(Timeout.Infinite, Timeout.Infinite);
 				foreach (IVssWriterSubscriber subscriber in vssWriterSubscribers)
 				{
 					try
