@@ -123,16 +123,14 @@ namespace LANDETRO.VSS
 		/// <returns>Static instance</returns>
 		public static VssWriter CreateInstance()
 		{
-			VssWriter tempInstance;
 			// Check and creation happen under one lock, so concurrent callers share a single
 			// writer.
 			lock (INSTANCE_LOCK)
 			{
 				if (INSTANCE == null)
 					INSTANCE = new VssWriter();
-				tempInstance = INSTANCE;
+				return INSTANCE;
 			}
-			return tempInstance;
 		}
 
 		/// <summary>
