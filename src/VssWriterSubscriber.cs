@@ -121,13 +121,13 @@ namespace LANDETRO.VSS
                         Trace.WriteLine(string.Format("Invoke delegate chain contains {0} members.", delegateChain.Length), CATEGORY);
                         for (int i = 0; i < delegateChain.Length; i++)
                         {
-                            VssWriterEventHandler vssWriter = (VssWriterEventHandler)delegateChain[i];
+                            VssWriterEventHandler handler = (VssWriterEventHandler)delegateChain[i];
                             try
                             {
                                 Trace.WriteLine("Asking for handle...", CATEGORY);
                                 // Each handler must return a string or null; any other return type
                                 // throws on the cast and is treated as a failure.
-                                string url = (string)vssWriter(VssEventType.PrepareBackup, snapshotId, componentsNames);
+                                string url = (string)handler(VssEventType.PrepareBackup, snapshotId, componentsNames);
                                 Trace.WriteLine(string.Format("Handle acquired is named [{0}]", String.IsNullOrEmpty(url) ? "NO NAME" : url), CATEGORY);
                                 // Null or empty answers are skipped, so the list holds only named
                                 // handles.
@@ -332,13 +332,13 @@ namespace LANDETRO.VSS
                         Trace.WriteLine(string.Format("Invoke delegate chain contains {0} members.", delegateChain.Length), CATEGORY);
                         for (int i = 0; i < delegateChain.Length; i++)
                         {
-                            VssWriterEventHandler vssWriter = (VssWriterEventHandler)delegateChain[i];
+                            VssWriterEventHandler handler = (VssWriterEventHandler)delegateChain[i];
                             try
                             {
                                 // Results are ANDed: one false makes the step fail but the
                                 // remaining handlers are still called. A handler must return a
                                 // bool; a null or other type throws and stops the chain.
-                                successfull &= (bool)vssWriter(eventType, snapshotId, null);
+                                successfull &= (bool)handler(eventType, snapshotId, null);
                             }
                             catch (Exception exc)
                             {
