@@ -19,7 +19,7 @@ namespace LANDETRO.VSS
         List<ExcludeFile> ExcludeFiles { get; }
 
         /// <summary>
-        /// Returns the names of the components this writer handles from those requested.
+        /// Returns the names of the events that the writer waits on before the snapshot.
         /// </summary>
         List<string> PrepareForBackup(Guid snapshotId, List<string> componentsNames);
         bool PrepareSnapshot(Guid snapshotId);

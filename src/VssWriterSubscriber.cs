@@ -99,7 +99,7 @@ namespace LANDETRO.VSS
 
         public List<string> PrepareForBackup(Guid snapshotId, List<string> componentsNames)
         {
-            List<string> urls = new List<string>();
+            List<string> handleNames = new List<string>();
 
             // When VSS is disabled the result is an empty list, not null.
             if (!vssDisabled)
@@ -108,15 +108,15 @@ namespace LANDETRO.VSS
                 try
                 {
                     // With no handlers the result is an empty list, the same as when every handler
-                    // returns no URL.
+                    // returns no handle name.
                     if (VssWriterEvent == null)
                     {
                         Trace.WriteLine("There are no delegates for PrepareBackup in chain.", CATEGORY);
                     }
                     else
                     {
-                        // Handlers are called one by one so each URL can be collected and a
-                        // failure can stop the chain.
+                        // Handlers are called one by one so each handle name can be collected and
+                        // a failure can stop the chain.
                         Delegate[] delegateChain = VssWriterEvent.GetInvocationList();
                         Trace.WriteLine(string.Format("Invoke delegate chain contains {0} members.", delegateChain.Length), CATEGORY);
                         for (int i = 0; i < delegateChain.Length; i++)
@@ -127,13 +127,13 @@ namespace LANDETRO.VSS
                                 Trace.WriteLine("Asking for handle...", CATEGORY);
                                 // Each handler must return a string or null; any other return type
                                 // throws on the cast and is treated as a failure.
-                                string url = (string)handler(VssEventType.PrepareBackup, snapshotId, componentsNames);
-                                Trace.WriteLine(string.Format("Handle acquired is named [{0}]", String.IsNullOrEmpty(url) ? "NO NAME" : url), CATEGORY);
+                                string handleName = (string)handler(VssEventType.PrepareBackup, snapshotId, componentsNames);
+                                Trace.WriteLine(string.Format("Handle acquired is named [{0}]", String.IsNullOrEmpty(handleName) ? "NO NAME" : handleName), CATEGORY);
                                 // Null or empty answers are skipped, so the list holds only named
                                 // handles.
-                                if (!String.IsNullOrEmpty(url))
+                                if (!String.IsNullOrEmpty(handleName))
                                 {
-                                    urls.Add(url);
+                                    handleNames.Add(handleName);
                                 }
                             }
                             catch (Exception exc)
@@ -141,8 +141,9 @@ namespace LANDETRO.VSS
                                 Trace.WriteLine(string.Format("error: InvokeDelegateChain failed - {0}", exc.Message), CATEGORY);
                                 TraceHelper.WriteLine("error: InvokeDelegateChain failed during PrepareBackup.", exc, CATEGORY_ERROR);
                                 // Null signals failure to the caller, unlike an empty list which
-                                // means success with no URLs; later handlers are not called.
-                                urls = null;
+                                // means success with no handle names; later handlers are not
+                                // called.
+                                handleNames = null;
                                 break;
                             }
                         }
@@ -151,11 +152,11 @@ namespace LANDETRO.VSS
                 catch (Exception exc)
                 {
                     Trace.WriteLine(string.Format("error: BroadcastEvent failed - {0}", exc.Message), CATEGORY);
-                    urls = null;
+                    handleNames = null;
                 }
             }
 
-            return urls;
+            return handleNames;
         }
 
         public bool PrepareSnapshot(Guid snapshotId)
