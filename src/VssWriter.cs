@@ -97,8 +97,8 @@ namespace LANDETRO.VSS
 			}
 
 			snapshotWatchdogCallback = new TimerCallback(Event_SnapshotWatchdogCallback);
-			// An infinite due time and period create the timer disarmed. It only fires once Change gives
-			// it a non-negative due time.
+			// An infinite due time and period create the timer disarmed. It only fires once Change
+			// gives it a non-negative due time.
 			snapshotWatchdog         = new Timer(snapshotWatchdogCallback, null, Timeout.Infinite, Timeout.Infinite);
 
 			// configure the synch timeout
